@@ -1,0 +1,5 @@
+namespace Lorlevio
+{
+    // break
+    public record LeaveLoop(int Line) : Stmt(Line);
+}

@@ -1,0 +1,5 @@
+namespace Lorlevio
+{
+    // prints Value, optionally followed by a newline
+    public record Output(int Line, Expr Value, bool Newline) : Stmt(Line);
+}

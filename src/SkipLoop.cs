@@ -1,0 +1,5 @@
+namespace Lorlevio
+{
+    // continue
+    public record SkipLoop(int Line) : Stmt(Line);
+}
