@@ -43,10 +43,10 @@ public class Lexer
                 {
                     pos++;
                     while (char.IsDigit(Cur)) pos++;
-                    result.Add(new Token(T.RealIt, src[start..pos], line));
+                    result.Add(new Token(T.Dec, src[start..pos], line));
                 }
                 else
-                    result.Add(new Token(T.Number, src[start..pos], line));
+                    result.Add(new Token(T.Num, src[start..pos], line));
                 continue;
             }
 

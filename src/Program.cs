@@ -2,7 +2,7 @@ using Lorlevio;
 
 class Program
 {
-    static int Main(string[] args)
+    internal static int Main(string[] args)
     {
         // The studio check comes before the help check, so "lorlevio studio" opens the IDE, and
         // anything after it is passed on to Studio.Run.

@@ -21,6 +21,8 @@ public sealed class FieldInfo { public int Offset; public string Name = ""; publ
 /// Order follows x86-64 register encoding, so the enum value is the register number.
 /// </summary>
 public enum Reg { RAX, RCX, RDX, RBX, RSP, RBP, RSI, RDI }
+// SSE register numbers, taken by Asm's SSE methods as int.
+public static class Xmm { public const int XMM0 = 0, XMM1 = 1; }
 public enum Cc : byte {
     /// <summary>
     /// Values are the x86 condition-code nibbles, matching the low four bits of Jcc and SETcc

@@ -430,6 +430,7 @@ public class CodeGen
                     case K.Dict: a.Call(rt.DictKeys); elem = Ty.Str; get = rt.ListGet; break;
                     case K.EmptyList or K.EmptyDict:
                         // Empty either way, so there is no work to do and no kind to name it.
+                        if (src.Kind == K.EmptyDict) KnownDict(src, ew.Line);
                         KnownList(Ty.EmptyList, ew.Line); return;   // throws with the right words
                     default:
                         throw new VelberexError(ew.Line, "You can't loop over " + Name(src) + ". Use a list, a dictionary or some words.");
