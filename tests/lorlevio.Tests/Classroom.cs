@@ -1,5 +1,8 @@
 using System.Diagnostics;
 
+// Tests that fork while another writes a program would make its exec fail with "Text file busy".
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lorlevio.Tests;
 
 /// <summary>Runs the compiler as a user does, or as Main joins its parts, and runs what it writes.</summary>
