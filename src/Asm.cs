@@ -41,6 +41,7 @@ public class Asm
     public void Sub(Reg dst, Reg src) => RR(0x29, src, dst);
     public void Xor(Reg dst, Reg src) => RR(0x31, src, dst);
     public void Or(Reg dst, Reg src) => RR(0x09, src, dst);
+    public void And(Reg dst, Reg src) => RR(0x21, src, dst);
     public void Cmp(Reg left, Reg right) => RR(0x39, right, left);
     public void Test(Reg a, Reg b) => RR(0x85, b, a);
     public void Imul(Reg dst, Reg src) => Raw(0x48, 0x0F, 0xAF, ModRM(3, (int)dst, (int)src));

@@ -75,8 +75,9 @@ public class Lexer
                         throw new VelberexError(startLine,
                             "You opened a quote and never closed it. Finish your sentences.");
                     // Skips the escaped character so \" does not close the string; the token text
-                    // keeps the backslash unprocessed.
-                    if (Cur == '\\') pos++;
+                    // keeps the backslash unprocessed. A newline or NUL is never skipped, so it still
+                    // ends the scan.
+                    if (Cur == '\\' && Next is not ('\n' or '\0')) pos++;
                     pos++;
                 }
                 // The token text excludes both quotes, and the closing quote is consumed after it.

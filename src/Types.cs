@@ -28,7 +28,7 @@ public enum Cc : byte {
     /// Values are the x86 condition-code nibbles, matching the low four bits of Jcc and SETcc
     /// opcodes.
     /// </summary>
-    B = 2, AE = 3, BE = 6, A = 7, S = 8, E = 4, NE = 5, NS = 9,
+    B = 2, AE = 3, BE = 6, A = 7, S = 8, E = 4, NE = 5, NS = 9, P = 10, NP = 11,
     L = 12, GE = 13, LE = 14, G = 15
 }
 

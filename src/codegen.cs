@@ -1071,8 +1071,10 @@ public class CodeGen
             case ">":  a.Ucomisd(Xmm.XMM0, Xmm.XMM1); a.SetCc(Cc.A); break;
             case "<=": a.Ucomisd(Xmm.XMM1, Xmm.XMM0); a.SetCc(Cc.AE); break;
             case ">=": a.Ucomisd(Xmm.XMM0, Xmm.XMM1); a.SetCc(Cc.AE); break;
-            case "==": a.Ucomisd(Xmm.XMM0, Xmm.XMM1); a.SetCc(Cc.E); break;
-            default:   a.Ucomisd(Xmm.XMM0, Xmm.XMM1); a.SetCc(Cc.NE); break;
+            // NaN sets the zero flag as "equal" does, and the parity flag too, so == also needs
+            // parity clear and != is Correct when it is set.
+            case "==": a.Ucomisd(Xmm.XMM0, Xmm.XMM1); a.SetCc(Cc.NP); a.Mov(Reg.RCX, Reg.RAX); a.SetCc(Cc.E); a.And(Reg.RAX, Reg.RCX); break;
+            default:   a.Ucomisd(Xmm.XMM0, Xmm.XMM1); a.SetCc(Cc.P); a.Mov(Reg.RCX, Reg.RAX); a.SetCc(Cc.NE); a.Or(Reg.RAX, Reg.RCX); break;
         }
         return Ty.Bool;
     }
